@@ -29,7 +29,7 @@ public sealed class MobiApi
             ? null
             : new AuthenticationHeaderValue("Bearer", session.Token);
 
-    public async Task<(MobiAuth? auth, string? error)> RegisterAsync(string phone, string password, string name, CancellationToken ct)
+    public async Task<(MobiAuth? auth, string? error)> RegisterAsync(string phone, string password, string name, CancellationToken ct = default)
     {
         using var resp = await http.PostAsJsonAsync("/api/mobi/register", new MobiRegisterBody(phone, password, name), MobiSession.Json, ct);
         // 409 is checked before the generic failure branch so an already-registered phone gets a
@@ -41,7 +41,7 @@ public sealed class MobiApi
         return (await resp.Content.ReadFromJsonAsync<MobiAuth>(MobiSession.Json, ct), null);
     }
 
-    public async Task<(MobiAuth? auth, string? error)> LoginAsync(string phone, string password, CancellationToken ct)
+    public async Task<(MobiAuth? auth, string? error)> LoginAsync(string phone, string password, CancellationToken ct = default)
     {
         using var resp = await http.PostAsJsonAsync("/api/mobi/login", new MobiLoginBody(phone, password), MobiSession.Json, ct);
         // Wrong credentials map to a fixed message; other failures fall through to the server's
@@ -73,7 +73,7 @@ public sealed class MobiApi
         return (await resp.Content.ReadFromJsonAsync<MobiProfile>(MobiSession.Json, ct), null);
     }
 
-    public async Task<(IReadOnlyList<MobiSearchItem> items, string? error)> SearchAsync(string query, CancellationToken ct)
+    public async Task<(IReadOnlyList<MobiSearchItem> items, string? error)> SearchAsync(string query, CancellationToken ct = default)
     {
         Auth();
         // The query is escaped so spaces, "&" or "#" stay inside the q parameter.
@@ -86,7 +86,7 @@ public sealed class MobiApi
         return (list ?? new(), null);
     }
 
-    public async Task<(OnlineOrder? order, string? error)> CreateOrderAsync(MobiCreateOrderBody body, CancellationToken ct)
+    public async Task<(OnlineOrder? order, string? error)> CreateOrderAsync(MobiCreateOrderBody body, CancellationToken ct = default)
     {
         Auth();
         using var resp = await http.PostAsJsonAsync("/api/mobi/orders", body, MobiSession.Json, ct);

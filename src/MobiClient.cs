@@ -10,9 +10,9 @@ public sealed record MobiProfileUpdateBody(
     string? ContactName,
     string? Address,
     string? Comment,
-    double? Latitude,
-    double? Longitude,
-    string? LocationLabel
+    double? Latitude = null,
+    double? Longitude = null,
+    string? LocationLabel = null
 );
 
 public sealed record MobiOrderLineBody(Guid ProductId, decimal Quantity);
@@ -20,7 +20,7 @@ public sealed record MobiOrderLineBody(Guid ProductId, decimal Quantity);
 public sealed record MobiCreateOrderBody(
     Guid StoreId,
     IReadOnlyList<MobiOrderLineBody> Lines,
-    string? Comment
+    string? Comment = null
 );
 
 /// <summary>Перевод статуса заявки и его цвет (код из сервера, значение в API — английское).</summary>
