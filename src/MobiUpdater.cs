@@ -27,7 +27,7 @@ public sealed class MobiUpdater
     public MobiUpdateState CurrentState { get; private set; } = MobiUpdateState.Idle;
     public MobiUpdateInfo? Available { get; private set; }
     public double Progress { get; private set; }
-    public string StatusMessage { get; private set; } = string.Empty;
+    public string? StatusMessage { get; private set; }
 
     /// Обновление найдено — показываем карточку «Обнов.» в навигации и скачиваем само.
     public bool UpdateExists => CurrentState is MobiUpdateState.Available
@@ -36,7 +36,7 @@ public sealed class MobiUpdater
 
     public event Action? StateChanged;
 
-    public async Task CheckAsync(bool silent)
+    public async Task CheckAsync(bool silent = false)
     {
         if (CurrentState is MobiUpdateState.Checking or MobiUpdateState.Downloading or MobiUpdateState.ReadyToInstall)
             return;
