@@ -1,0 +1,94 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+
+namespace Ixroto.Mobi.Tests;
+
+[Collection("phone")]
+public sealed class UpdateTests(ShopServer server) : IDisposable
+{
+    private static readonly string Shipped = Path.Combine(AppContext.BaseDirectory, "releases");
+    private static readonly byte[] Package = File.ReadAllBytes(Path.Combine(Shipped, "ixroto-mobi-1.1.0.apk"));
+
+    /// <summary>Puts the shipped release on the server, with the version or sha256 given.</summary>
+    private void Publish(string? version = null, string? sha256 = null)
+    {
+        File.WriteAllBytes(Path.Combine(server.Releases, "ixroto-mobi-1.1.0.apk"), Package);
+        var release = JsonNode.Parse(File.ReadAllText(Path.Combine(Shipped, "mobi-android.json")))!;
+        if (version is not null) release["version"] = version;
+        if (sha256 is not null) release["sha256"] = sha256;
+        File.WriteAllText(Path.Combine(server.Releases, "mobi-android.json"), release.ToJsonString());
+    }
+
+    private static string CachedUpdate(Phone phone) => Path.Combine(phone.Folder, "cache", "ixroto-mobi-update.apk");
+
+    public void Dispose()
+    {
+        foreach (var file in Directory.GetFiles(server.Releases)) File.Delete(file);
+    }
+
+    [Fact]
+    public void UpdateCheck_FromTheProfile_SaysUpToDate_ThenDownloadsANewerRelease()
+    {
+        using var phone = Phone.WithSavedSession();
+        phone.Do("tap Профиль");
+        Assert.Contains("Нажмите, чтобы проверить наличие новой версии.", phone.Screen);
+        Assert.Contains("Сервер ответил с ошибкой: HTTP 404.", phone.Do("tap Проверить обновления"));
+
+        Publish(version: "1.0.0");
+        Assert.Contains("У вас последняя версия.", phone.Do("tap Проверить обновления"));
+
+        Publish();
+        phone.Do("tap Проверить обновления");
+        Assert.Contains("Обновление 1.1.0 готово к установке.\n(Установить версию 1.1.0)", phone.Screen);
+        Assert.Equal(Package, File.ReadAllBytes(CachedUpdate(phone)));
+    }
+
+    [Fact]
+    public void UpdateDownload_RefusesAWrongChecksum_AndResumesAPartialFile()
+    {
+        Publish(sha256: new string('0', 64));
+        using (var phone = Phone.WithSavedSession())
+        {
+            Assert.Contains("контрольная сумма не совпала", phone.Do("tap Профиль"));
+            Assert.False(File.Exists(CachedUpdate(phone)));
+        }
+
+        Publish();
+        var folder = Directory.CreateTempSubdirectory("mobi-device-").FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "cache"));
+        File.WriteAllBytes(Path.Combine(folder, "cache", "ixroto-mobi-update.apk.partial"), Package[..20]);
+        using var resumed = new Phone(folder);
+        Assert.Equal(Package, File.ReadAllBytes(CachedUpdate(resumed)));
+    }
+
+    [Fact]
+    public void Install_HandsTheDownloadedUpdateToThePackageInstaller()
+    {
+        Publish();
+        using var phone = Phone.WithSavedSession();
+        phone.Do("tap Профиль", "tap Установить версию 1.1.0");
+        Assert.Contains("Android: startActivity android.intent.action.VIEW content://com.ixroto.mobi.fileprovider/cache/ixroto-mobi-update.apk application/vnd.android.package-archive", phone.Screen);
+    }
+
+    [Fact]
+    public void Offline_OrdersAndTheUpdateCheckSayThereIsNoConnection()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Environment.SetEnvironmentVariable("IXROTO_API_URL", $"http://127.0.0.1:{closedPort}");
+        try
+        {
+            using var phone = Phone.WithSavedSession();
+            Assert.Contains("Нет связи\nПроверьте интернет и попробуйте снова.", phone.Do("tap Заказы"));
+            phone.Do("tap Профиль", "tap Проверить обновления");
+            Assert.Contains("Проверка обновлений не удалась: нет связи с сервером", phone.Screen);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("IXROTO_API_URL", server.Url);
+        }
+    }
+}
