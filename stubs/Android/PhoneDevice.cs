@@ -109,10 +109,12 @@ public sealed class PhoneDevice : IDisposable
             var exact = targets.Where(t => t.Text == text).ToList();
             var matches = exact.Count > 0 ? exact : targets.Where(t => t.Text.Contains(text, StringComparison.Ordinal)).ToList();
             if (matches.Count > 1 && nth is null) refusal = $"{matches.Count} targets match «{text}»: add #N";
-            if (refusal is not null || nth < 1 || nth > matches.Count || matches.Count == 0) return null;
-            var target = matches[(nth ?? 1) - 1];
-            if (target.Tap is null) refusal = $"«{target.Text}» is disabled";
-            return target.Tap;
+            else if (matches.ElementAtOrDefault((nth ?? 1) - 1) is { } target)
+            {
+                if (target.Tap is null) refusal = $"«{target.Text}» is disabled";
+                return target.Tap;
+            }
+            return null;
         }, $"no target: {text}");
         return refusal ?? result;
     }
@@ -217,17 +219,17 @@ public sealed class PhoneDevice : IDisposable
 
     private sealed record Target(string Text, Action? Tap);
 
-    private sealed record View(string Text, List<Target> Targets, List<Entry> Entries);
+    private sealed record Reading(string Text, List<Target> Targets, List<Entry> Entries);
 
     /// <summary>Reads the screen: the top page's visible texts, entries, buttons and tappable views.</summary>
-    private View Walk()
+    private Reading Walk()
     {
         var text = new StringBuilder();
         var targets = new List<Target>();
         var entries = new List<Entry>();
         var modal = window?.Navigation.ModalStack.LastOrDefault();
         var page = OnScreenPages().LastOrDefault(p => p is not Shell and not NavigationPage) ?? window?.Page;
-        if (page is null) return new View("(blank screen)", targets, entries);
+        if (page is null) return new Reading("(blank screen)", targets, entries);
         text.Append($"== {page.GetType().Name}");
         if (modal is not null && !string.IsNullOrEmpty(page.Title)) text.Append($": {page.Title}");
         text.AppendLine(" ==");
@@ -250,7 +252,7 @@ public sealed class PhoneDevice : IDisposable
             text.AppendLine(open.Args.Message);
             text.AppendLine(open.Args.Accept is null ? $"({open.Args.Cancel})" : $"({open.Args.Accept}) ({open.Args.Cancel})");
         }
-        return new View(text.ToString().TrimEnd(), targets, entries);
+        return new Reading(text.ToString().TrimEnd(), targets, entries);
     }
 
     private static void Read(Element element, StringBuilder text, List<Target> targets, List<Entry> entries)
@@ -275,7 +277,7 @@ public sealed class PhoneDevice : IDisposable
             case ProgressBar bar:
                 text.AppendLine($"[progress {bar.Progress:0%}]");
                 return;
-            case Microsoft.Maui.Controls.View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } tap:
+            case View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } tap:
                 var inner = new StringBuilder();
                 foreach (var child in ((IVisualTreeElement)view).GetVisualChildren().OfType<Element>())
                     Read(child, inner, [], []);
