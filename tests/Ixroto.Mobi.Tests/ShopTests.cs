@@ -1,3 +1,7 @@
+using System.Net.Http.Headers;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
 namespace Ixroto.Mobi.Tests;
 
 [Collection("phone")]
@@ -18,6 +22,7 @@ public sealed class ShopTests
         Assert.Contains("== HomePage ==", phone.Screen);
         Assert.Contains("<Дом>", phone.Screen);
         Assert.Contains("Место поиска\nДом", phone.Do("tap Профиль"));
+        Assert.Contains("[Контактное имя: Аня]", phone.Screen);
         Assert.Contains("[Широта, напр. 38.5598: 38.5598]", phone.Do("tap Изменить"));
     }
 
@@ -72,7 +77,7 @@ public sealed class ShopTests
     }
 
     [Fact]
-    public void Orders_ListTheNewOrder_WhichCanBeCancelled()
+    public async Task Orders_ListTheNewOrder_WhichCanBeCancelledWhileNew()
     {
         using var phone = new Phone();
         phone.SignUp(Phone.NewNumber());
@@ -86,6 +91,25 @@ public sealed class ShopTests
         phone.Do("alert Отменить заказ");
         Assert.Contains("Отменён", phone.Screen);
         Assert.DoesNotContain("(Отменить заказ)", phone.Screen);
+
+        // An order cancelled elsewhere is no longer new: the stale button's cancel is refused.
+        phone.Do("tap Главная", "tap Add", "tap Оформить", "alert Хорошо");
+        var orderId = Regex.Match(await Api(phone, "/api/mobi/orders", HttpMethod.Get), "\"id\":\"([^\"]+)\"").Groups[1].Value;
+        await Api(phone, $"/api/mobi/orders/{orderId}/cancel", HttpMethod.Post);
+        phone.Do("tap Отменить заказ", "alert Отменить заказ");
+        Assert.Contains("Не удалось отменить заказ", phone.Screen);
+        Assert.DoesNotContain("(Отменить заказ)", phone.Do("alert Закрыть"));
+    }
+
+    /// <summary>Calls the server with the session the app saved on the phone.</summary>
+    private static async Task<string> Api(Phone phone, string path, HttpMethod method)
+    {
+        var prefs = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(phone.Folder, "preferences.json")))!;
+        using var http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("IXROTO_API_URL")!) };
+        using var request = new HttpRequestMessage(method, path);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", prefs["/mobi.token"]);
+        using var response = await http.SendAsync(request);
+        return await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
     }
 
     [Fact]

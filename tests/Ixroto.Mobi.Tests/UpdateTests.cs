@@ -72,7 +72,7 @@ public sealed class UpdateTests(ShopServer server) : IDisposable
     }
 
     [Fact]
-    public void Offline_OrdersAndTheUpdateCheckSayThereIsNoConnection()
+    public void Offline_SignInOrdersAndTheUpdateCheckSayThereIsNoConnection()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -81,6 +81,9 @@ public sealed class UpdateTests(ShopServer server) : IDisposable
         Environment.SetEnvironmentVariable("IXROTO_API_URL", $"http://127.0.0.1:{closedPort}");
         try
         {
+            using (var signIn = new Phone())
+                Assert.Contains("Нет связи с сервером. Проверьте интернет.", signIn.Do("type Телефон = +992 900000000", "type Пароль = secret1", "tap Войти"));
+
             using var phone = Phone.WithSavedSession();
             Assert.Contains("Нет связи\nПроверьте интернет и попробуйте снова.", phone.Do("tap Заказы"));
             phone.Do("tap Профиль", "tap Проверить обновления");
