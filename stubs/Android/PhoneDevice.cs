@@ -43,7 +43,7 @@ public sealed class PhoneDevice : IDisposable
         while ((line = Console.ReadLine()) is not null && line.Trim() != "quit")
         {
             if (line.Trim().Length > 0)
-                Console.WriteLine(device.Run(line.Trim()));
+                Console.WriteLine(device.Run(line));
         }
     }
 
@@ -67,20 +67,25 @@ public sealed class PhoneDevice : IDisposable
         return Settle();
     }
 
-    /// <summary>Runs one typed command and returns what the screen shows after it.</summary>
+    /// <summary>
+    /// Runs one typed command and returns what the screen shows after it. The text to type is
+    /// kept as written after "= ", spaces included.
+    /// </summary>
     public string Run(string line)
     {
+        line = line.TrimStart();
         var space = line.IndexOf(' ');
         var verb = space < 0 ? line : line[..space];
-        var arg = space < 0 ? "" : line[(space + 1)..].Trim();
+        var arg = space < 0 ? "" : line[(space + 1)..];
         switch (verb)
         {
             case "type" when arg.Contains('='):
                 var eq = arg.IndexOf('=');
-                return Type(arg[..eq].Trim(), arg[(eq + 1)..].Trim());
-            case "enter": return Enter(arg);
-            case "tap": return Tap(arg);
-            case "alert": return Alert(arg);
+                var text = arg[(eq + 1)..];
+                return Type(arg[..eq].Trim(), text.StartsWith(' ') ? text[1..] : text);
+            case "enter": return Enter(arg.Trim());
+            case "tap": return Tap(arg.Trim());
+            case "alert": return Alert(arg.Trim());
             case "back": return Back();
             default: return $"unknown command: {line}";
         }
