@@ -77,10 +77,7 @@ namespace Android.Content.PM
 {
     public enum LaunchMode
     {
-        Multiple = 0,
         SingleTop = 1,
-        SingleTask = 2,
-        SingleInstance = 3,
     }
 
     [Flags]
@@ -100,8 +97,6 @@ namespace Android.Runtime
     public enum JniHandleOwnership
     {
         DoNotTransfer = 0,
-        TransferLocalRef = 1,
-        TransferGlobalRef = 2,
     }
 }
 
@@ -126,7 +121,6 @@ namespace Java.IO
         public File(string path) => AbsolutePath = path;
 
         public string AbsolutePath { get; }
-        public string Name => System.IO.Path.GetFileName(AbsolutePath);
     }
 }
 
