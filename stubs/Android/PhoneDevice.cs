@@ -415,14 +415,15 @@ public sealed class PhoneDevice : IDisposable
 
     /// <summary>
     /// The phone's one UI thread: a queue of work with its SynchronizationContext, serving as MAUI's
-    /// dispatcher. It is idle when nothing is queued, no HTTP request is open and half a second
-    /// has passed quietly.
+    /// dispatcher. It is idle when nothing is queued here or on the thread pool, no HTTP request is
+    /// open and half a second has passed quietly.
     /// </summary>
     private sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherProvider, IDisposable
     {
         private readonly BlockingCollection<Action> queue = new();
         private readonly Thread thread;
         private int pending;
+        private bool stopped;
         private long lastWork = Environment.TickCount64;
 
         public UiThread()
@@ -481,17 +482,19 @@ public sealed class PhoneDevice : IDisposable
             {
                 Thread.Sleep(50);
                 var quiet = Math.Min(Environment.TickCount64 - lastWork, Environment.TickCount64 - HttpWatch.LastChange);
-                if (Volatile.Read(ref pending) == 0 && HttpWatch.Open == 0 && quiet >= 500) return;
+                if (Volatile.Read(ref pending) == 0 && ThreadPool.PendingWorkItemCount == 0 && HttpWatch.Open == 0 && quiet >= 500) return;
             }
         }
 
-        public void Dispose() => queue.CompleteAdding();
+        /// <summary>Stops the loop; work posted later, such as an answer still on its way, is never run.</summary>
+        public void Dispose() => Dispatch(() => stopped = true);
 
         private void Loop()
         {
             SetSynchronizationContext(this);
-            foreach (var work in queue.GetConsumingEnumerable())
+            while (!stopped)
             {
+                var work = queue.Take();
                 try { work(); }
                 catch (Exception ex) { Crashed?.Invoke(ex); }
                 finally
