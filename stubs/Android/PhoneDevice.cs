@@ -240,7 +240,7 @@ public sealed class PhoneDevice : IDisposable
         text.AppendLine(" ==");
         if (page is ContentPage { Content: { } content }) Read(content, text, targets, entries);
 
-        if (modal is null && window!.Page is Shell { CurrentItem: { } bar } shell)
+        if (modal is null && window!.Page is Shell { CurrentItem: { } bar })
         {
             text.Append("tabs:");
             foreach (var section in bar.Items)
