@@ -285,6 +285,9 @@ public sealed class HomePage : ContentPage
         try
         {
             var (results, error) = await api.SearchAsync(q);
+            // A reply to a query that is no longer in the box is dropped, so a late reply does not
+            // overwrite the results of a later query.
+            if (q != (searchBox.Text?.Trim() ?? "")) return;
             // Old results are cleared only after the reply arrives, so they stay visible while
             // loading.
             resultsHost.Children.Clear();
@@ -307,6 +310,7 @@ public sealed class HomePage : ContentPage
         }
         catch
         {
+            if (q != (searchBox.Text?.Trim() ?? "")) return;
             resultsHost.Children.Clear();
             stateHost.Children.Add(MobiUi.EmptyState("\ue000", "Нет связи", "Проверьте интернет и попробуйте снова."));
         }

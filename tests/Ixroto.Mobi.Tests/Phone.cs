@@ -12,11 +12,31 @@ namespace Ixroto.Mobi.Tests;
 public sealed class ShopServer : IDisposable
 {
     private readonly WebApplication app;
+    private TaskCompletionSource nextSearchAnswered = new();
 
     public ShopServer()
     {
         Releases = Directory.CreateTempSubdirectory("mobi-releases-").FullName;
         app = MobiServer.Build(["--urls", "http://127.0.0.1:0", "--Releases", Releases, "--Logging:LogLevel:Default=Warning"]);
+        app.Use(async (context, next) =>
+        {
+            if (context.Request.Path != "/api/mobi/search" || context.Request.Query["q"] != SlowSearch)
+            {
+                await next();
+                nextSearchAnswered.TrySetResult();
+                return;
+            }
+            var waiting = nextSearchAnswered = new TaskCompletionSource();
+            var wire = context.Response.Body;
+            using var body = new MemoryStream();
+            context.Response.Body = body;
+            await next();
+            context.Response.Body = wire;
+            await wire.FlushAsync();
+            await waiting.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            await Task.Delay(300);
+            await wire.WriteAsync(body.ToArray());
+        });
         app.StartAsync().GetAwaiter().GetResult();
         Url = app.Urls.Single();
         Environment.SetEnvironmentVariable("IXROTO_API_URL", Url);
@@ -24,6 +44,12 @@ public sealed class ShopServer : IDisposable
 
     public string Url { get; }
     public string Releases { get; }
+
+    /// <summary>
+    /// A search for this text sends the head of its reply at once and the body only after the next
+    /// search is answered, as a slow network does.
+    /// </summary>
+    public string? SlowSearch { get; set; }
 
     public void Dispose() => app.StopAsync().GetAwaiter().GetResult();
 }

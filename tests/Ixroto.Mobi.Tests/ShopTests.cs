@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace Ixroto.Mobi.Tests;
 
 [Collection("phone")]
-public sealed class ShopTests
+public sealed class ShopTests(ShopServer server)
 {
     [Fact]
     public void Place_IsSavedFromTheHomeChip_AndAnOutOfRangeLatitudeSavesNothing()
@@ -51,6 +51,13 @@ public sealed class ShopTests
         Assert.Contains("Найдено: 2", phone.Screen);
         Assert.Contains("Омепразол 20 мг", phone.Screen);
         Assert.Contains("Смекта", phone.Screen);
+
+        // A reply that arrives after the reply to a later query is not shown.
+        server.SlowSearch = "Парацетамол";
+        phone.Do("type Найти = Парацетамол", "type Найти = Ибупрофен");
+        server.SlowSearch = null;
+        Assert.Contains("Найдено: 2\nИбупрофен 200 мг", phone.Screen);
+        Assert.DoesNotContain("Парацетамол", phone.Screen);
     }
 
     [Fact]
