@@ -89,7 +89,8 @@ public sealed class MobiUpdater
 
         downloading = true;
         var finalPath = Path.Combine(FileSystem.CacheDirectory, ApkFileName);
-        var partialPath = finalPath + ".partial";
+        // Версия — в имени недокачанного файла: продолжается только загрузка той же версии.
+        var partialPath = finalPath + "." + info.Version + ".partial";
         try
         {
             Progress = 0;

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace Ixroto.Mobi.Tests;
@@ -18,6 +19,42 @@ public sealed class UpdateTests(ShopServer server) : IDisposable
         if (version is not null) release["version"] = version;
         if (sha256 is not null) release["sha256"] = sha256;
         File.WriteAllText(Path.Combine(server.Releases, "mobi-android.json"), release.ToJsonString());
+    }
+
+    /// <summary>
+    /// Boots the app in the folder against a feed that offers the version given with no checksum and
+    /// breaks its package off after the bytes given, as a lost connection does.
+    /// </summary>
+    private void BreakOffDownload(string folder, string version, byte[] sent)
+    {
+        using var feed = new TcpListener(IPAddress.Loopback, 0);
+        feed.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)feed.LocalEndpoint).Port}";
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await feed.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                var reader = new StreamReader(stream);
+                var path = (await reader.ReadLineAsync())!.Split(' ')[1];
+                while (await reader.ReadLineAsync() is { Length: > 0 }) { }
+                var json = $$"""{"version":"{{version}}","downloadUrl":"{{url}}/package","sha256":""}""";
+                await stream.WriteAsync(path.StartsWith("/api/launcher/releases/latest")
+                    ? Encoding.UTF8.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {json.Length}\r\nConnection: close\r\n\r\n{json}")
+                    : [.. Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {Package.Length}\r\nConnection: close\r\n\r\n"), .. sent]);
+            }
+        });
+        Environment.SetEnvironmentVariable("IXROTO_API_URL", url);
+        try
+        {
+            using var phone = new Phone(folder);
+            Assert.Single(Directory.GetFiles(Path.Combine(folder, "cache"), "*.partial"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("IXROTO_API_URL", server.Url);
+        }
     }
 
     private static string CachedUpdate(Phone phone) => Path.Combine(phone.Folder, "cache", "ixroto-mobi-update.apk");
@@ -45,7 +82,7 @@ public sealed class UpdateTests(ShopServer server) : IDisposable
     }
 
     [Fact]
-    public void UpdateDownload_RefusesAWrongChecksum_AndResumesAPartialFile()
+    public void UpdateDownload_RefusesAWrongChecksum_AndResumesOnlyAPartialFileOfTheSameVersion()
     {
         Publish(sha256: new string('0', 64));
         using (var phone = Phone.WithSavedSession())
@@ -56,10 +93,16 @@ public sealed class UpdateTests(ShopServer server) : IDisposable
 
         Publish();
         var folder = Directory.CreateTempSubdirectory("mobi-device-").FullName;
-        Directory.CreateDirectory(Path.Combine(folder, "cache"));
-        File.WriteAllBytes(Path.Combine(folder, "cache", "ixroto-mobi-update.apk.partial"), Package[..20]);
-        using var resumed = new Phone(folder);
-        Assert.Equal(Package, File.ReadAllBytes(CachedUpdate(resumed)));
+        BreakOffDownload(folder, "1.1.0", Package[..20]);
+        using (var resumed = new Phone(folder))
+            Assert.Equal(Package, File.ReadAllBytes(CachedUpdate(resumed)));
+
+        // A release published with no checksum does not resume the broken-off download of an older one.
+        Publish(sha256: "");
+        var older = Directory.CreateTempSubdirectory("mobi-device-").FullName;
+        BreakOffDownload(older, "1.0.5", Encoding.ASCII.GetBytes("older package"));
+        using var fresh = new Phone(older);
+        Assert.Equal(Package, File.ReadAllBytes(CachedUpdate(fresh)));
     }
 
     [Fact]
