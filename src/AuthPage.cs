@@ -174,9 +174,6 @@ public sealed class AuthPage : ContentPage
 
         this.busy = true;
         this.submit.IsEnabled = false;
-        // The label is saved before it is swapped for the ellipsis, so the `finally` block can
-        // restore the mode-specific text.
-        var prev = this.submit.Text;
         this.submit.Text = "…";
         try
         {
@@ -207,7 +204,8 @@ public sealed class AuthPage : ContentPage
             // result and after `SetRoot`, so the button is never left disabled.
             this.busy = false;
             this.submit.IsEnabled = true;
-            this.submit.Text = prev;
+            // The label follows the current mode, which the toggle may have switched meanwhile.
+            this.submit.Text = this.registerMode ? "Зарегистрироваться" : "Войти";
         }
     }
 
