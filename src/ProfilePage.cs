@@ -19,6 +19,7 @@ public sealed class ProfilePage : ContentPage
     private readonly Label status;
     private readonly Label locLabel;
     private readonly Label heroName;
+    private readonly Label heroPhone;
     private readonly Border avatarHost;
     private bool busy;
 
@@ -44,6 +45,7 @@ public sealed class ProfilePage : ContentPage
 
         locLabel = new Label { FontSize = 15, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink };
         heroName = new Label { FontSize = 20, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.OnDark };
+        heroPhone = new Label { FontSize = 13, TextColor = MobiBrand.OnDark.WithAlpha(0.85f) };
         avatarHost = new Border { StrokeThickness = 0 };
 
         Shell.SetNavBarIsVisible(this, false);
@@ -223,7 +225,7 @@ public sealed class ProfilePage : ContentPage
                 {
                     VerticalOptions = LayoutOptions.Center,
                     Spacing = 2,
-                    Children = { heroName, new Label { Text = session.Profile?.Phone ?? "—", FontSize = 13, TextColor = MobiBrand.OnDark.WithAlpha(0.85f) } },
+                    Children = { heroName, heroPhone },
                 },
             },
         };
@@ -276,6 +278,7 @@ public sealed class ProfilePage : ContentPage
         comment.Text = p?.Comment;
         // The ! is safe: a non-blank name means p is not null.
         heroName.Text = string.IsNullOrWhiteSpace(p?.ContactName) ? "Профиль" : p!.ContactName;
+        heroPhone.Text = p?.Phone ?? "—";
         avatarHost.Content = MobiUi.Avatar(p?.ContactName ?? "?", 56);
         locLabel.Text = session.HasLocation
             ? (string.IsNullOrWhiteSpace(p?.LocationLabel) ? "Сохранённое местоположение" : p!.LocationLabel!)
