@@ -433,8 +433,13 @@ public sealed class HomePage : ContentPage
                 await DisplayAlert("Заказ", error ?? "Не удалось оформить заказ.", "Закрыть");
                 return;
             }
-            // The cart is cleared only after the order succeeds.
-            cart.Clear();
+            // Only after the order succeeds do the sent lines leave the cart; what was added while
+            // it was in flight stays.
+            foreach (var line in body.Lines)
+                if (cart.TryGetValue(line.ProductId, out var left) && left.Qty > line.Quantity)
+                    cart[line.ProductId] = (left.Item, left.Qty - (int)line.Quantity);
+                else
+                    cart.Remove(line.ProductId);
             UpdateCartBar();
             await DisplayAlert("Заказ оформлен ✓",
                 "Заказ отправлен в «" + order.StoreName + "». Аптека свяжется с вами по телефону. Доставку организует аптека — IXROTO доставку не осуществляет.", "Хорошо");
