@@ -20,9 +20,9 @@ public sealed class AppShell : Shell
         {
             Items =
             {
-                Tab("Главная", "home", "\uE88A", new HomePage()),
-                Tab("Заказы", "orders", "\uEF6E", new OrdersPage()),
-                Tab("Профиль", "profile", "\uE7FD", new ProfilePage()),
+                Tab("Главная", "home", Icons.Home, new HomePage()),
+                Tab("Заказы", "orders", Icons.ReceiptLong, new OrdersPage()),
+                Tab("Профиль", "profile", Icons.Person, new ProfilePage()),
             }
         });
     }

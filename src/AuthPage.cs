@@ -36,7 +36,7 @@ public sealed class AuthPage : ContentPage
 
         // The name entry is wrapped in a field container, and visibility is toggled on that
         // wrapper so the icon hides together with the input.
-        this.nameField = MobiUi.Field(this.name, "\uE7FD");
+        this.nameField = MobiUi.Field(this.name, Icons.Person);
         this.nameField.IsVisible = false;
 
         this.submit.Clicked += async (_, _) => await this.SubmitAsync();
@@ -67,8 +67,8 @@ public sealed class AuthPage : ContentPage
         form.Children.Add(this.formTitle);
         form.Children.Add(this.formHint);
         form.Children.Add(this.nameField);
-        form.Children.Add(MobiUi.Field(this.phone, "\uE0CD"));
-        form.Children.Add(MobiUi.Field(this.password, "\uE897"));
+        form.Children.Add(MobiUi.Field(this.phone, Icons.Phone));
+        form.Children.Add(MobiUi.Field(this.password, Icons.Lock));
         form.Children.Add(this.consent);
         form.Children.Add(this.status);
         form.Children.Add(this.submit);
@@ -94,8 +94,8 @@ public sealed class AuthPage : ContentPage
     private static View TrustRow()
     {
         var row = new HorizontalStackLayout { Spacing = 8 };
-        row.Children.Add(MobiUi.Chip("Аптеки ≤ 10 км", MobiBrand.OnDark, Colors.White.WithAlpha(0.18f), "\uE55F"));
-        row.Children.Add(MobiUi.Chip("Часть IXROTO", MobiBrand.OnDark, Colors.White.WithAlpha(0.18f), "\uE8E8"));
+        row.Children.Add(MobiUi.Chip("Аптеки ≤ 10 км", MobiBrand.OnDark, Colors.White.WithAlpha(0.18f), Icons.Place));
+        row.Children.Add(MobiUi.Chip("Часть IXROTO", MobiBrand.OnDark, Colors.White.WithAlpha(0.18f), Icons.VerifiedUser));
         return row;
     }
 

@@ -12,12 +12,12 @@ public sealed class HomePage : ContentPage
 {
     private static readonly (string Title, string Icon, string Query)[] Categories =
     [
-        ("Обезболивающие", "\uf033", "боль"),
-        ("Витамины", "\ue2eb", "витамин"),
-        ("Простуда", "\ue002", "простуд"),
-        ("Желудок", "\uea4b", "желуд"),
-        ("Аллергия", "\ue574", "аллер"),
-        ("Первая помощь", "\ue86c", "бинт"),
+        ("Обезболивающие", Icons.Medication, "боль"),
+        ("Витамины", Icons.Savings, "витамин"),
+        ("Простуда", Icons.Warning, "простуд"),
+        ("Желудок", Icons.Science, "желуд"),
+        ("Аллергия", Icons.Category, "аллер"),
+        ("Первая помощь", Icons.CheckCircle, "бинт"),
     ];
 
     private readonly MobiApi api;
@@ -66,9 +66,9 @@ public sealed class HomePage : ContentPage
                 Spacing = 6,
                 Children =
                 {
-                    MobiUi.Glyph("\uea12", MobiBrand.OnDark, 16),
+                    MobiUi.Glyph(Icons.Storefront, MobiBrand.OnDark, 16),
                     locationLabel,
-                    MobiUi.Glyph("\ue5cf", MobiBrand.OnDark, 15),
+                    MobiUi.Glyph(Icons.ExpandMore, MobiBrand.OnDark, 15),
                 },
             },
         };
@@ -157,7 +157,7 @@ public sealed class HomePage : ContentPage
             Spacing = 8,
             Children =
             {
-                MobiUi.Glyph("\ue8cc", MobiBrand.OnDark, 20),
+                MobiUi.Glyph(Icons.ShoppingCart, MobiBrand.OnDark, 20),
                 cartSummary,
             },
         }, 0, 0);
@@ -218,8 +218,8 @@ public sealed class HomePage : ContentPage
     {
         stateHost.Children.Clear();
         stateHost.Children.Add(session.HasLocation
-            ? MobiUi.EmptyState("\ue8b6", "Найдите нужный товар", "Введите название или выберите категорию выше — покажем аптеки в радиусе 10 км от вас.")
-            : MobiUi.EmptyState("\uea12", "Укажите местоположение", "Нажмите на кнопку места вверху, чтобы искать товары в аптеках рядом с вами.",
+            ? MobiUi.EmptyState(Icons.Search, "Найдите нужный товар", "Введите название или выберите категорию выше — покажем аптеки в радиусе 10 км от вас.")
+            : MobiUi.EmptyState(Icons.Storefront, "Укажите местоположение", "Нажмите на кнопку места вверху, чтобы искать товары в аптеках рядом с вами.",
                 "Указать на карте", async (_, _) => await ChangeLocationAsync()));
     }
 
@@ -294,12 +294,12 @@ public sealed class HomePage : ContentPage
 
             if (error is not null)
             {
-                stateHost.Children.Add(MobiUi.EmptyState("\ue000", "Не получилось", error));
+                stateHost.Children.Add(MobiUi.EmptyState(Icons.Error, "Не получилось", error));
                 return;
             }
             if (results.Count == 0)
             {
-                stateHost.Children.Add(MobiUi.EmptyState("\ue8b6", "Ничего не найдено",
+                stateHost.Children.Add(MobiUi.EmptyState(Icons.Search, "Ничего не найдено",
                     "В аптеках рядом нет такого товара. Попробуйте другое название."));
                 return;
             }
@@ -312,7 +312,7 @@ public sealed class HomePage : ContentPage
         {
             if (q != (searchBox.Text?.Trim() ?? "")) return;
             resultsHost.Children.Clear();
-            stateHost.Children.Add(MobiUi.EmptyState("\ue000", "Нет связи", "Проверьте интернет и попробуйте снова."));
+            stateHost.Children.Add(MobiUi.EmptyState(Icons.Error, "Нет связи", "Проверьте интернет и попробуйте снова."));
         }
         finally
         {
@@ -324,7 +324,7 @@ public sealed class HomePage : ContentPage
 
     private View ResultCard(MobiSearchItem it)
     {
-        var add = MobiUi.IconButton("\ue145", MobiBrand.OnDark, MobiBrand.Coral, 46);
+        var add = MobiUi.IconButton(Icons.Add, MobiBrand.OnDark, MobiBrand.Coral, 46);
         add.Shadow = MobiBrand.LiftShadow();
         add.Clicked += async (_, _) => await AddToCartAsync(it);
 
@@ -340,7 +340,7 @@ public sealed class HomePage : ContentPage
                     Spacing = 6,
                     Children =
                     {
-                        MobiUi.Chip($"{it.DistanceKm:0.0} км", MobiBrand.Teal, MobiBrand.TealSoft, "\uea12"),
+                        MobiUi.Chip($"{it.DistanceKm:0.0} км", MobiBrand.Teal, MobiBrand.TealSoft, Icons.Storefront),
                         MobiUi.Muted(it.StoreName, 13),
                     },
                 },
@@ -358,7 +358,7 @@ public sealed class HomePage : ContentPage
                 new ColumnDefinition(GridLength.Auto),
             },
         };
-        grid.Add(MobiUi.IconBadge("\uf033", MobiBrand.AccentFor(it.Name)), 0, 0);
+        grid.Add(MobiUi.IconBadge(Icons.Medication, MobiBrand.AccentFor(it.Name)), 0, 0);
         grid.Add(info, 1, 0);
         grid.Add(new ContentView { Content = add, VerticalOptions = LayoutOptions.Center }, 2, 0);
         return MobiUi.Card(grid, new Thickness(14));

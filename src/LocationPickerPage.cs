@@ -39,9 +39,9 @@ public sealed class LocationPickerPage : ContentPage
                 Children =
                 {
                     MobiUi.Muted("Аптеки ищутся в радиусе 10 км от этой точки."),
-                    MobiUi.Field(latitude, "\uE55F"),
-                    MobiUi.Field(longitude, "\uE55F"),
-                    MobiUi.Field(label, "\uE88A"),
+                    MobiUi.Field(latitude, Icons.Place),
+                    MobiUi.Field(longitude, Icons.Place),
+                    MobiUi.Field(label, Icons.Home),
                     status,
                     save,
                     cancel,

@@ -127,7 +127,7 @@ public static class MobiUi
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         // A fixed search glyph in teal, unlike Field, whose icon is optional and faint.
-        grid.Add(Glyph("\uE8B6", MobiBrand.Teal, 22), 0, 0);
+        grid.Add(Glyph(Icons.Search, MobiBrand.Teal, 22), 0, 0);
         grid.Add(entry, 1, 0);
 
         return new Border

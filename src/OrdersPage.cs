@@ -51,7 +51,7 @@ public sealed class OrdersPage : ContentPage
             listHost.Children.Clear();
             if (orders.Count == 0)
             {
-                listHost.Children.Add(MobiUi.EmptyState("\uef6e", "Заказов пока нет",
+                listHost.Children.Add(MobiUi.EmptyState(Icons.ReceiptLong, "Заказов пока нет",
                     "Найдите товар на главной и оформите заказ в аптеке рядом."));
                 return;
             }
@@ -62,7 +62,7 @@ public sealed class OrdersPage : ContentPage
         catch
         {
             listHost.Children.Clear();
-            listHost.Children.Add(MobiUi.EmptyState("\ue000", "Нет связи", "Проверьте интернет и попробуйте снова."));
+            listHost.Children.Add(MobiUi.EmptyState(Icons.Error, "Нет связи", "Проверьте интернет и попробуйте снова."));
         }
         finally
         {

@@ -74,9 +74,9 @@ public sealed class ProfilePage : ContentPage
                 MobiUi.Card(new VerticalStackLayout
                 {
                     Spacing = 12,
-                    Children = { FieldGroup("Контактное имя", MobiUi.Field(name, "\uE7FD")),
-                                 FieldGroup("Адрес", MobiUi.Field(address, "\uE55F")),
-                                 FieldGroup("Комментарий", MobiUi.Field(comment, "\uE873")),
+                    Children = { FieldGroup("Контактное имя", MobiUi.Field(name, Icons.Person)),
+                                 FieldGroup("Адрес", MobiUi.Field(address, Icons.Place)),
+                                 FieldGroup("Комментарий", MobiUi.Field(comment, Icons.Description)),
                                  status, save }
                 }),
                 MobiUi.SectionHeader("Приложение"),
@@ -128,7 +128,7 @@ public sealed class ProfilePage : ContentPage
             ColumnDefinitions = new ColumnDefinitionCollection { new() { Width = GridLength.Auto }, new() { Width = GridLength.Star } },
             ColumnSpacing = 12,
         };
-        header.Add(MobiUi.IconBadge("\uE5D5", (MobiBrand.Teal, MobiBrand.TealSoft), 48), 0, 0);
+        header.Add(MobiUi.IconBadge(Icons.Refresh, (MobiBrand.Teal, MobiBrand.TealSoft), 48), 0, 0);
         header.Add(
             new VerticalStackLayout
             {
@@ -250,7 +250,7 @@ public sealed class ProfilePage : ContentPage
             ColumnDefinitions = new ColumnDefinitionCollection { new() { Width = GridLength.Auto }, new() { Width = GridLength.Star }, new() { Width = GridLength.Auto } },
             ColumnSpacing = 12,
         };
-        grid.Add(MobiUi.IconBadge("\uE0C8", (MobiBrand.Teal, MobiBrand.TealSoft), 48), 0, 0);
+        grid.Add(MobiUi.IconBadge(Icons.LocationOn, (MobiBrand.Teal, MobiBrand.TealSoft), 48), 0, 0);
         grid.Add(
             new VerticalStackLayout
             {
