@@ -17,7 +17,7 @@ public sealed class AuthPage : ContentPage
     private readonly Entry password = MobiUi.Entry("Пароль", true, null);
     private readonly Entry name = MobiUi.Entry("Ваше имя");
     private readonly Border nameField;
-    private readonly Label status = new() { TextColor = MobiBrand.Danger, FontSize = 13, IsVisible = false };
+    private readonly Label status = new() { TextColor = MobiBrand.Danger, FontSize = MobiBrand.Caption, IsVisible = false };
     private readonly Button submit = MobiUi.Cta("Войти");
     private readonly Button toggle = MobiUi.Ghost("Нет аккаунта? Зарегистрироваться");
     private readonly Label formTitle = MobiUi.H2("С возвращением");
@@ -50,11 +50,11 @@ public sealed class AuthPage : ContentPage
             Spacing = 14,
             Children =
             {
-                MobiUi.Wordmark(34),
+                MobiUi.Wordmark(MobiBrand.Display),
                 new Label
                 {
                     Text = "Лекарства и товары из аптек рядом — заказ онлайн, самовывоз или доставка от аптеки.",
-                    FontSize = 15,
+                    FontSize = MobiBrand.Body,
                     TextColor = MobiBrand.OnDark.WithAlpha(0.90f),
                 },
                 TrustRow(),
@@ -117,7 +117,7 @@ public sealed class AuthPage : ContentPage
         stack.Children.Add(new Label
         {
             Text = "Регистрируясь, вы соглашаетесь: IXROTO — витрина; доставку обеспечивает аптека, не MELVIVIK.",
-            FontSize = 11,
+            FontSize = MobiBrand.Micro,
             TextColor = MobiBrand.Muted,
         });
         stack.Children.Add(terms);
@@ -129,7 +129,7 @@ public sealed class AuthPage : ContentPage
         return new Label
         {
             Text = "© IXROTO Ecosystem · MELVIVIK",
-            FontSize = 11,
+            FontSize = MobiBrand.Micro,
             TextColor = MobiBrand.Faint,
             HorizontalTextAlignment = TextAlignment.Center,
             Margin = new Thickness(0, 18, 0, 24),

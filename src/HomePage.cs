@@ -47,7 +47,7 @@ public sealed class HomePage : ContentPage
         BackgroundColor = MobiBrand.Bg;
 
         searchBox = MobiUi.Entry("Найти лекарство или товар…", false, Keyboard.Text);
-        locationLabel = new Label { TextColor = MobiBrand.OnDark, FontAttributes = FontAttributes.Bold, FontSize = 13, LineBreakMode = LineBreakMode.TailTruncation };
+        locationLabel = new Label { TextColor = MobiBrand.OnDark, FontAttributes = FontAttributes.Bold, FontSize = MobiBrand.Caption, LineBreakMode = LineBreakMode.TailTruncation };
 
         resultsHost = new VerticalStackLayout { Spacing = 12 };
         stateHost = new VerticalStackLayout { Spacing = 8 };
@@ -58,7 +58,7 @@ public sealed class HomePage : ContentPage
         {
             BackgroundColor = MobiBrand.OnDark.WithAlpha(0.16f),
             StrokeThickness = 0,
-            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(999) },
+            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(MobiBrand.RPill) },
             Padding = new Thickness(12, 7),
             HorizontalOptions = LayoutOptions.Start,
             Content = new HorizontalStackLayout
@@ -101,7 +101,7 @@ public sealed class HomePage : ContentPage
                 new Label
                 {
                     Text = "Что вам нужно?",
-                    FontSize = 26, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.OnDark,
+                    FontSize = MobiBrand.H1, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.OnDark,
                 },
                 MobiUi.SearchField(searchBox),
             },
@@ -146,7 +146,7 @@ public sealed class HomePage : ContentPage
         };
         orderNow.Clicked += async (_, _) => await CheckoutAsync();
 
-        cartSummary = new Label { TextColor = MobiBrand.OnDark, FontAttributes = FontAttributes.Bold, FontSize = 15 };
+        cartSummary = new Label { TextColor = MobiBrand.OnDark, FontAttributes = FontAttributes.Bold, FontSize = MobiBrand.Body };
         var cartGrid = new Grid
         {
             ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
@@ -166,7 +166,7 @@ public sealed class HomePage : ContentPage
         {
             Background = MobiBrand.CoralBrush(),
             StrokeThickness = 0,
-            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(14) },
+            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(MobiBrand.RControl) },
             Margin = new Thickness(14, 0, 14, 12),
             Padding = new Thickness(16, 10),
             IsVisible = false,
@@ -334,14 +334,14 @@ public sealed class HomePage : ContentPage
             VerticalOptions = LayoutOptions.Center,
             Children =
             {
-                new Label { Text = it.Name, FontAttributes = FontAttributes.Bold, FontSize = 15, TextColor = MobiBrand.Ink, LineBreakMode = LineBreakMode.TailTruncation },
+                new Label { Text = it.Name, FontAttributes = FontAttributes.Bold, FontSize = MobiBrand.Body, TextColor = MobiBrand.Ink, LineBreakMode = LineBreakMode.TailTruncation },
                 new HorizontalStackLayout
                 {
                     Spacing = 6,
                     Children =
                     {
                         MobiUi.Chip($"{it.DistanceKm:0.0} км", MobiBrand.Teal, MobiBrand.TealSoft, Icons.Storefront),
-                        MobiUi.Muted(it.StoreName, 13),
+                        MobiUi.Muted(it.StoreName, MobiBrand.Caption),
                     },
                 },
                 MobiUi.Price(it.Price, it.Currency),

@@ -11,7 +11,7 @@ public sealed class LocationPickerPage : ContentPage
     private readonly Entry latitude = MobiUi.Entry("Широта, напр. 38.5598", false, Keyboard.Numeric);
     private readonly Entry longitude = MobiUi.Entry("Долгота, напр. 68.7870", false, Keyboard.Numeric);
     private readonly Entry label = MobiUi.Entry("Название места, напр. Дом");
-    private readonly Label status = new() { TextColor = MobiBrand.Danger, FontSize = 13, IsVisible = false };
+    private readonly Label status = new() { TextColor = MobiBrand.Danger, FontSize = MobiBrand.Caption, IsVisible = false };
     private readonly Button save = MobiUi.Cta("Сохранить");
     private bool busy;
 

@@ -13,11 +13,11 @@ namespace Ixroto.Mobi.Android;
 public static class MobiUi
 {
     // ---------- Text ----------
-    public static Label H1(string t) => new() { Text = t, FontSize = 26, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink };
-    public static Label H2(string t) => new() { Text = t, FontSize = 20, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink };
-    public static Label Title(string t) => new() { Text = t, FontSize = 17, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink };
-    public static Label Body(string t) => new() { Text = t, FontSize = 15, TextColor = MobiBrand.Ink };
-    public static Label Muted(string t, double size = 13) => new() { Text = t, FontSize = size, TextColor = MobiBrand.Muted };
+    public static Label H1(string t) => new() { Text = t, FontSize = MobiBrand.H1, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink };
+    public static Label H2(string t) => new() { Text = t, FontSize = MobiBrand.H2, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink };
+    public static Label Title(string t) => new() { Text = t, FontSize = MobiBrand.Title, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink };
+    public static Label Body(string t) => new() { Text = t, FontSize = MobiBrand.Body, TextColor = MobiBrand.Ink };
+    public static Label Muted(string t, double size = MobiBrand.Caption) => new() { Text = t, FontSize = size, TextColor = MobiBrand.Muted };
 
     /// <summary>A glyph from the MaterialIcons font.</summary>
     public static Label Glyph(string g, Color c, double size = 20) => new()
@@ -31,7 +31,7 @@ public static class MobiUi
     };
 
     /// <summary>The IXROTO + MOBI wordmark — the MOBI half is set inside a coral lockup.</summary>
-    public static View Wordmark(double size = 34)
+    public static View Wordmark(double size = MobiBrand.Display)
     {
         var row = new HorizontalStackLayout { Spacing = 8 };
         // The text is in the on-dark colour, so the wordmark is meant to sit on a dark or teal
@@ -58,7 +58,7 @@ public static class MobiUi
     {
         StrokeThickness = 0,
         Background = MobiBrand.HeroBrush(),
-        StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(0, 0, 30, 30) },
+        StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(0, 0, MobiBrand.RSheet, MobiBrand.RSheet) },
         Padding = padding ?? new Thickness(20, 22, 20, 26),
         Content = content
     };
@@ -68,7 +68,7 @@ public static class MobiUi
     {
         BackgroundColor = MobiBrand.Surface,
         StrokeThickness = 0,
-        StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(22) },
+        StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(MobiBrand.RCard) },
         Padding = padding ?? new Thickness(16),
         Shadow = MobiBrand.SoftShadow(),
         Content = content
@@ -83,7 +83,7 @@ public static class MobiUi
         TextColor = MobiBrand.Ink,
         PlaceholderColor = MobiBrand.Faint,
         BackgroundColor = Colors.Transparent,   // the wrapping Field supplies the fill and icon
-        FontSize = 15
+        FontSize = MobiBrand.Body
     };
 
     /// <summary>
@@ -114,7 +114,7 @@ public static class MobiUi
         {
             BackgroundColor = MobiBrand.Field,
             StrokeThickness = 0,
-            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(14) },
+            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(MobiBrand.RControl) },
             Padding = new Thickness(14, 4),
             Content = grid
         };
@@ -148,7 +148,7 @@ public static class MobiUi
         Background = MobiBrand.CoralBrush(),
         TextColor = MobiBrand.OnDark,
         FontAttributes = FontAttributes.Bold,
-        FontSize = 15,
+        FontSize = MobiBrand.Body,
         CornerRadius = 14,
         HeightRequest = 54,
         Shadow = MobiBrand.LiftShadow()
@@ -163,7 +163,7 @@ public static class MobiUi
         BackgroundColor = MobiBrand.Teal,
         TextColor = MobiBrand.OnDark,
         FontAttributes = FontAttributes.Bold,
-        FontSize = 15,
+        FontSize = MobiBrand.Body,
         CornerRadius = 14,
         HeightRequest = 52
     };
@@ -175,7 +175,7 @@ public static class MobiUi
         BackgroundColor = bg ?? MobiBrand.TealSoft,
         TextColor = fg ?? MobiBrand.Teal,
         FontAttributes = FontAttributes.Bold,
-        FontSize = 15,
+        FontSize = MobiBrand.Body,
         CornerRadius = 14,
         HeightRequest = 48
     };
@@ -187,7 +187,7 @@ public static class MobiUi
         BackgroundColor = Colors.Transparent,
         TextColor = MobiBrand.Teal,
         FontAttributes = FontAttributes.Bold,
-        FontSize = 13
+        FontSize = MobiBrand.Caption
     };
 
     /// <summary>A round icon button of diameter <paramref name="d"/>.</summary>
@@ -211,14 +211,14 @@ public static class MobiUi
         // Without a glyph the label is used directly; with one, the icon is drawn at 14 in the
         // same colour, ahead of the text.
         View content = glyph is null
-            ? new Label { Text = text, TextColor = fg, FontSize = 13, FontAttributes = FontAttributes.Bold }
+            ? new Label { Text = text, TextColor = fg, FontSize = MobiBrand.Caption, FontAttributes = FontAttributes.Bold }
             : new HorizontalStackLayout
             {
                 Spacing = 5,
                 Children =
                 {
                     Glyph(glyph, fg, 14),
-                    new Label { Text = text, TextColor = fg, FontSize = 13, FontAttributes = FontAttributes.Bold, VerticalOptions = LayoutOptions.Center }
+                    new Label { Text = text, TextColor = fg, FontSize = MobiBrand.Caption, FontAttributes = FontAttributes.Bold, VerticalOptions = LayoutOptions.Center }
                 }
             };
 
@@ -226,7 +226,7 @@ public static class MobiUi
         {
             BackgroundColor = bg,
             StrokeThickness = 0,
-            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(999) },
+            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(MobiBrand.RPill) },
             Padding = new Thickness(11, 6),
             HorizontalOptions = LayoutOptions.Start,
             Content = content
@@ -276,7 +276,7 @@ public static class MobiUi
     }
 
     // ---------- Rows ----------
-    public static Label Price(decimal amount, string currency, double size = 20) => new()
+    public static Label Price(decimal amount, string currency, double size = MobiBrand.H2) => new()
     {
         FormattedText = new FormattedString
         {
@@ -294,7 +294,7 @@ public static class MobiUi
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
-        grid.Add(new Label { Text = title, FontSize = 17, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink }, 0, 0);
+        grid.Add(new Label { Text = title, FontSize = MobiBrand.Title, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink }, 0, 0);
         if (action is not null)
         {
             // Ghost gives the action the same small teal text style used by other screen actions.
@@ -328,8 +328,8 @@ public static class MobiUi
             HorizontalOptions = LayoutOptions.Center,
             Content = Glyph(glyph, MobiBrand.Teal, 44)
         });
-        stack.Children.Add(new Label { Text = title, FontSize = 20, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink, HorizontalTextAlignment = TextAlignment.Center });
-        stack.Children.Add(new Label { Text = subtitle, FontSize = 15, TextColor = MobiBrand.Muted, HorizontalTextAlignment = TextAlignment.Center });
+        stack.Children.Add(new Label { Text = title, FontSize = MobiBrand.H2, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink, HorizontalTextAlignment = TextAlignment.Center });
+        stack.Children.Add(new Label { Text = subtitle, FontSize = MobiBrand.Body, TextColor = MobiBrand.Muted, HorizontalTextAlignment = TextAlignment.Center });
 
         if (cta is not null)
         {
@@ -369,7 +369,7 @@ public static class MobiUi
             {
                 BackgroundColor = on ? MobiBrand.Teal : MobiBrand.Line,
                 StrokeThickness = 0,
-                StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(999) },
+                StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(MobiBrand.RPill) },
                 HeightRequest = 6,
                 WidthRequest = i == steps.Length - 1 ? 18 : 34
             });

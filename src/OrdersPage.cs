@@ -17,7 +17,7 @@ public sealed class OrdersPage : ContentPage
         listHost = new VerticalStackLayout { Spacing = 12 };
         spinner = new ActivityIndicator { Color = MobiBrand.Teal, IsVisible = false, Margin = new Thickness(0, 20) };
 
-        var hero = MobiUi.Hero(new Label { Text = "Мои заказы", FontSize = 26, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.OnDark });
+        var hero = MobiUi.Hero(new Label { Text = "Мои заказы", FontSize = MobiBrand.H1, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.OnDark });
         var root = new Grid { RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star) } };
         root.Add(hero, 0, 0);
         root.Add(new ScrollView
@@ -97,7 +97,7 @@ public sealed class OrdersPage : ContentPage
         if (!string.IsNullOrWhiteSpace(order.Comment))
             card.Children.Add(MobiUi.Muted($"Комментарий: {order.Comment}"));
         if (!string.IsNullOrWhiteSpace(order.DeclineReason))
-            card.Children.Add(new Label { Text = $"Причина отказа: {order.DeclineReason}", FontSize = 13, TextColor = MobiBrand.Danger });
+            card.Children.Add(new Label { Text = $"Причина отказа: {order.DeclineReason}", FontSize = MobiBrand.Caption, TextColor = MobiBrand.Danger });
 
         // Only an order the pharmacy has not taken yet can be cancelled.
         if (OrderStatus.CanCancel(order.Status))

@@ -33,7 +33,7 @@ public sealed class ProfilePage : ContentPage
         session = Svc.Get<MobiSession>();
         updater = Svc.Get<MobiUpdater>();
 
-        updateStatus = new Label { FontSize = 13, TextColor = MobiBrand.Muted, LineBreakMode = LineBreakMode.WordWrap };
+        updateStatus = new Label { FontSize = MobiBrand.Caption, TextColor = MobiBrand.Muted, LineBreakMode = LineBreakMode.WordWrap };
         updateButton = MobiUi.TealCta("Проверить обновления");
         updateProgress = new ProgressBar { ProgressColor = MobiBrand.Teal, IsVisible = false };
 
@@ -41,11 +41,11 @@ public sealed class ProfilePage : ContentPage
         address = MobiUi.Entry("Адрес (куда доставить / где вы находитесь)");
         comment = MobiUi.Entry("Комментарий (необязательно)");
         save = MobiUi.Cta("Сохранить");
-        status = new Label { FontSize = 13, IsVisible = false };
+        status = new Label { FontSize = MobiBrand.Caption, IsVisible = false };
 
-        locLabel = new Label { FontSize = 15, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink };
-        heroName = new Label { FontSize = 20, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.OnDark };
-        heroPhone = new Label { FontSize = 13, TextColor = MobiBrand.OnDark.WithAlpha(0.85f) };
+        locLabel = new Label { FontSize = MobiBrand.Body, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink };
+        heroName = new Label { FontSize = MobiBrand.H2, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.OnDark };
+        heroPhone = new Label { FontSize = MobiBrand.Caption, TextColor = MobiBrand.OnDark.WithAlpha(0.85f) };
         avatarHost = new Border { StrokeThickness = 0 };
 
         Shell.SetNavBarIsVisible(this, false);
@@ -82,7 +82,7 @@ public sealed class ProfilePage : ContentPage
                 MobiUi.SectionHeader("Приложение"),
                 UpdateCard(),
                 logout,
-                new Label { Text = "IXROTO MOBI · часть экосистемы IXROTO", FontSize = 11, TextColor = MobiBrand.Faint, HorizontalTextAlignment = TextAlignment.Center, Margin = new Thickness(0, 6, 0, 0) },
+                new Label { Text = "IXROTO MOBI · часть экосистемы IXROTO", FontSize = MobiBrand.Micro, TextColor = MobiBrand.Faint, HorizontalTextAlignment = TextAlignment.Center, Margin = new Thickness(0, 6, 0, 0) },
             },
         };
 
@@ -134,7 +134,7 @@ public sealed class ProfilePage : ContentPage
             {
                 VerticalOptions = LayoutOptions.Center,
                 Spacing = 2,
-                Children = { new Label { Text = "Обновление приложения", FontSize = 17, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink },
+                Children = { new Label { Text = "Обновление приложения", FontSize = MobiBrand.Title, FontAttributes = FontAttributes.Bold, TextColor = MobiBrand.Ink },
                              MobiUi.Muted($"Версия {AppInfo.Current.VersionString}") },
             }, 1, 0);
 
