@@ -117,8 +117,8 @@ public sealed class HomePage : ContentPage
         {
             var (title, icon, query) = Categories[i];
             // Accent colours repeat when there are more categories than accents.
-            var (fill, ink) = MobiBrand.Accents[i % MobiBrand.Accents.Length];
-            var chip = MobiUi.Chip(title, fill, ink, icon);
+            var (fg, bg) = MobiBrand.Accents[i % MobiBrand.Accents.Length];
+            var chip = MobiUi.Chip(title, fg, bg, icon);
             var chipTap = new TapGestureRecognizer();
             // Each chip fills the search box with its query and searches at once; setting Text
             // also fires TextChanged, which schedules a second, delayed search for the same query.
@@ -398,7 +398,7 @@ public sealed class HomePage : ContentPage
         }
         // Example: 2 × 12.5 plus 1 × 30 gives 55, shown as "3 шт · 55 TJS"; the "0.##" format
         // drops trailing zeros.
-        var total = cart.Values.Sum(x => x.Item1.Price * x.Qty);
+        var total = cart.Values.Sum(x => x.Item.Price * x.Qty);
         var qty = cart.Values.Sum(x => x.Qty);
         cartSummary.Text = $"{qty} шт · {total:0.##} TJS";
         cartBar.IsVisible = true;
@@ -424,7 +424,7 @@ public sealed class HomePage : ContentPage
         {
             var body = new MobiCreateOrderBody(
                 cartStoreId,
-                cart.Values.Select(x => new MobiOrderLineBody(x.Item1.ProductId, x.Qty)).ToList());
+                cart.Values.Select(x => new MobiOrderLineBody(x.Item.ProductId, x.Qty)).ToList());
             var (order, error) = await api.CreateOrderAsync(body);
             // A null order means the server refused it; the cart is kept so the user can retry,
             // and the server's message is shown when one is given.
