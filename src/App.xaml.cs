@@ -37,7 +37,7 @@ public partial class App : Microsoft.Maui.Controls.Application
         // Signed-in users get the tabbed shell; everyone else gets sign-in wrapped in a
         // NavigationPage so it can push further pages.
         Page root = session.IsSignedIn
-            ? (Page)new AppShell()
+            ? new AppShell()
             : new NavigationPage(new AuthPage());
 
         SetRoot(root);

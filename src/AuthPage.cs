@@ -151,7 +151,7 @@ public sealed class AuthPage : ContentPage
         this.status.IsVisible = false;
     }
 
-    private async System.Threading.Tasks.Task SubmitAsync()
+    private async Task SubmitAsync()
     {
         // Ignores taps while a request is in flight, so one press sends at most one login or
         // register call.

@@ -109,7 +109,7 @@ public sealed class HomePage : ContentPage
 
         var hero = MobiUi.Hero(heroContent);
         // Wordmark sits top-right of the hero grid.
-        Grid.SetColumn((View)((Grid)((VerticalStackLayout)hero.Content).Children[0]).Children[1], 1);
+        Grid.SetColumn((View)((Grid)heroContent.Children[0]).Children[1], 1);
 
         // ---------------- category row ----------------
         var categoryRow = new HorizontalStackLayout { Spacing = 8, Padding = new Thickness(16, 0) };

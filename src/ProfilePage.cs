@@ -94,7 +94,7 @@ public sealed class ProfilePage : ContentPage
         Content = root;
         // Children[1] is the ScrollView added just above; if the add order changes, this puts the
         // wrong view into row 1.
-        Grid.SetRow((View)((Grid)Content).Children[1], 1);
+        Grid.SetRow((View)root.Children[1], 1);
 
         Render();
     }
