@@ -259,8 +259,6 @@ public sealed class ProfilePage : ContentPage
                 Children = { MobiUi.Muted("Место поиска"), locLabel },
             }, 1, 0);
         grid.Add(change, 2, 0);
-        // Repeats the column set by the Add call above; it has no further effect.
-        Grid.SetColumn(change, 2);
         change.VerticalOptions = LayoutOptions.Center;
         return MobiUi.Card(grid);
     }
