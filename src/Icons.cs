@@ -2,7 +2,7 @@ namespace Ixroto.Mobi.Android;
 
 /// <summary>
 /// Иконки Material Symbols (Outlined). Шрифт применяется через стиль
-/// MaterialIconsLabel — везде, где используется shield-ключ (#421).
+/// MaterialIconsLabel — везде, где используется shield-ключ.
 /// Codepoints совпадают с веб-шрифтом (web/src/index.css).
 /// </summary>
 public static class Icons
@@ -10,18 +10,18 @@ public static class Icons
     // Navigation
     public const string Lock = "\ue897";            // защита / граница слоя API ↔ UI
     public const string Place = "\ue55f";           // географическая привязка (регион)
-    public const string LocationOn = "\ue0c8";      // очередь связи (#398), адрес точки
-    public const string MyLocation = "\ue55c";      // геопривязка точки / QR (#417)
+    public const string LocationOn = "\ue0c8";      // очередь связи, адрес точки
+    public const string MyLocation = "\ue55c";      // геопривязка точки / QR
     public const string LocalPharmacy = "\ue550";    // аптека / аптечная точка
-    public const string VerifiedUser = "\ue8e8";     // проверенный учёт (#391)
+    public const string VerifiedUser = "\ue8e8";     // проверенный учёт
     public const string Home = "\ue88a";
     public const string Insights = "\uf092";
     public const string BarChart = "\ue26b";
-    public const string Inventory2 = "\ue1a1";       // деталируемый остаток (#389)
+    public const string Inventory2 = "\ue1a1";       // деталируемый остаток
     public const string AccountBalanceWallet = "\ue850";
     public const string MoreHoriz = "\ue5d3";
     public const string PointOfSale = "\uf17e";
-    public const string QrCodeScanner = "\uf206";    // QR/штрихкод — резервный ввод к поиску (#417)
+    public const string QrCodeScanner = "\uf206";    // QR/штрихкод — резервный ввод к поиску
 
     // Actions
     public const string Search = "\ue8b6";
@@ -31,10 +31,10 @@ public static class Icons
     public const string ArrowBack = "\ue5c4";
     public const string Person = "\ue7fd";
     public const string Group = "\ue7ef";
-    public const string Storefront = "\uea12";       // дефицит с курьером (#420)
+    public const string Storefront = "\uea12";       // дефицит с курьером
     public const string LocalShipping = "\ue558";
     public const string ReceiptLong = "\uef6e";
-    public const string Payments = "\uef63";          // платёж / Онлайн-касса (#451)
+    public const string Payments = "\uef63";          // платёж / Онлайн-касса
     public const string TrendingUp = "\ue8e5";
 
     // Состояния и статусы
@@ -52,7 +52,7 @@ public static class Icons
     public const string Inventory = "\ue179";
     public const string Category = "\ue574";
     public const string BadgeIcon = "\uea67";
-    public const string Schedule = "\ue8b5";         // история дефицита с датами (#402)
+    public const string Schedule = "\ue8b5";         // история дефицита с датами
     public const string AttachMoney = "\ue227";
     public const string CreditCard = "\ue870";
     public const string AccountCircle = "\ue853";
@@ -67,17 +67,17 @@ public static class Icons
     public const string Check = "\ue5ca";
     public const string History = "\ue889";
     public const string Assignment = "\ue85d";        // задание — документ/планшет
-    public const string SwapHoriz = "\ue8d4";          // перемещение между точками (#445)
+    public const string SwapHoriz = "\ue8d4";          // перемещение между точками
 
     // Расширение под полноценный планшетный UI: точки / склад / финансы —
-    // декоративный выбор только из этого набора (#459, #463). shield-материалы
+    // декоративный выбор только из этого набора. shield-материалы
     // (Store, Notifications, Savings, Wallet, Tune) — по ключам канона.
     public const string Store = "\ue8d1";              // филиал / назначение перемещения
     public const string Notifications = "\ue7f4";      // шторка уведомлений и out-of-scope сообщения
     public const string Percent = "\ueb58";             // маржа / скидка / промо
     public const string Savings = "\ue2eb";             // деньги / сбережения (monetary empty state)
-    public const string Wallet = "\uf8ff";              // кошелёк / баланс (#463)
-    public const string Description = "\ue873";          // «Пустые тары» / доп. секция дня (#463)
+    public const string Wallet = "\uf8ff";              // кошелёк / баланс
+    public const string Description = "\ue873";          // «Пустые тары» / доп. секция дня
     public const string Tune = "\ue429";                // фильтры / настройки списка и склада
     public const string Menu = "\ue5d2";
     public const string Science = "\uea4b";

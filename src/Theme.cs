@@ -68,7 +68,7 @@ public static class Theme
     public static readonly Color TextPlaceholder = Color.FromArgb("#94A3B8"); // подсказки/плейсхолдеры (осознанно светлее вторичного)
 
     // Статусные цвета — строго семантика: deficit / rejection / paid / overdue.
-    // Не использовать как декор (#391 / #421).
+    // Не использовать как декор.
     public static readonly Color Success = Color.FromArgb("#16A34A");
     public static readonly Color SuccessSoft = Color.FromArgb("#DCFCE7");
     public static readonly Color Warning = Color.FromArgb("#F59E0B");
