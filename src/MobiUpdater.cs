@@ -61,7 +61,7 @@ public sealed class MobiUpdater
                 return;
             }
 
-            var current = ParseVersion(Microsoft.Maui.ApplicationModel.AppInfo.Current.VersionString);
+            var current = ParseVersion(AppInfo.Current.VersionString);
             var latest = ParseVersion(release.Version);
             if (latest == null || (current != null && latest <= current))
             {

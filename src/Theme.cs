@@ -33,23 +33,21 @@ public static class Theme
     public const double Micro = 11;
 
     /// <summary>Мягкая тень карточек — эквивалент shadow-sm веба.</summary>
-    public static Microsoft.Maui.Controls.Shadow CardShadow() => new()
+    public static Shadow CardShadow() => new()
     {
-        Brush = new Microsoft.Maui.Controls.SolidColorBrush(
-            Microsoft.Maui.Graphics.Color.FromArgb("#0F172A")),
+        Brush = new SolidColorBrush(Color.FromArgb("#0F172A")),
         Opacity = 0.07f,
         Radius = 16,
-        Offset = new Microsoft.Maui.Graphics.Point(0, 4),
+        Offset = new Point(0, 4),
     };
 
     /// <summary>Тень для отделённых от контента панелей (например, нижняя nav-bar).</summary>
-    public static Microsoft.Maui.Controls.Shadow BarShadow() => new()
+    public static Shadow BarShadow() => new()
     {
-        Brush = new Microsoft.Maui.Controls.SolidColorBrush(
-            Microsoft.Maui.Graphics.Color.FromArgb("#0F172A")),
+        Brush = new SolidColorBrush(Color.FromArgb("#0F172A")),
         Opacity = 0.1f,
         Radius = 14,
-        Offset = new Microsoft.Maui.Graphics.Point(0, -3),
+        Offset = new Point(0, -3),
     };
 
     // ─── Цвета темы ─────────────────────────────────────────────────────────
